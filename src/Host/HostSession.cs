@@ -4,6 +4,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using DistantDesktop.Core;
 using DistantDesktop.Net;
+using DistantDesktop.Shared;
 
 namespace DistantDesktop.Host;
 
@@ -97,7 +98,7 @@ public sealed class HostSession : IAsyncDisposable
         ApplyCaptureRegion();
         _capturer.ForceKeyframe();
         if (_connected)
-            SendFire(PacketType.MonitorState, MonitorStateMessage.Serialize(new MonitorState(_selectedMonitor, _monitorLocked, _monitors)));
+            SendFire(Protocol.MonitorState, MonitorStateMessage.Serialize(new MonitorState(_selectedMonitor, _monitorLocked, _monitors)));
         MonitorChanged?.Invoke(new MonitorState(_selectedMonitor, _monitorLocked, _monitors));
     }
 
@@ -136,7 +137,7 @@ public sealed class HostSession : IAsyncDisposable
             if (_allowRemoteInput == value) return;
             _allowRemoteInput = value;
             if (_connected)
-                SendFire(PacketType.Permission, PermissionMessage.Serialize(value));
+                SendFire(Protocol.Permission, PermissionMessage.Serialize(value));
         }
     }
 
@@ -158,13 +159,13 @@ public sealed class HostSession : IAsyncDisposable
             var relay = _relay = await RelayLink.ConnectAsync(_settings.RelayAddress, ct, true);
             RelayTransport = relay.IsTls ? "TLS" : "plain";
             RelayEndPoint = relay.Endpoint;
-            await RelayLink.SendRoleAsync(relay, PacketType.RequestHost, SessionId, ct);
+            await RelayLink.SendRoleAsync(relay, RelayHandshake.RoleHost, SessionId, ct);
 
             // Wait until the relay pairs us with a partner.
             var status = await RelayLink.ReadStatusAsync(relay, ct);
-            while (status == RelayStatus.Waiting)
+            while (status == RelayHandshake.StatusWaiting)
                 status = await RelayLink.ReadStatusAsync(relay, ct);
-            if (status != RelayStatus.Ok)
+            if (status != RelayHandshake.StatusGo)
                 throw new InvalidOperationException(RelayErrorMessage(status));
 
             RaiseStatus("Partner found - securing the channel...");
@@ -222,11 +223,11 @@ public sealed class HostSession : IAsyncDisposable
         _files = null;
 
         var first = await pipe.ReadAsync(ct) ?? throw new IOException("The partner closed the connection during the handshake.");
-        if (first.Type != PacketType.Hello)
+        if (first.Type != Protocol.Hello)
             throw new InvalidDataException("The partner sent an unexpected handshake.");
 
         var hello = HelloRequest.Deserialize(first);
-        if (hello.Version != ProtocolInfo.Version)
+        if (hello.Version != Protocol.Version)
         {
             await RejectAsync(pipe, "Version mismatch - both machines must run the same build.", ct);
             throw new InvalidDataException("Version mismatch.");
@@ -238,8 +239,8 @@ public sealed class HostSession : IAsyncDisposable
         }
 
         var screen = WinApi.VirtualScreenBounds;
-        await pipe.WriteAsync(PacketType.HelloAck, HelloAck.Serialize(new HelloAck(
-            ProtocolInfo.Version, Environment.MachineName, Environment.UserName,
+        await pipe.WriteAsync(Protocol.HelloAck, HelloAck.Serialize(new HelloAck(
+            Protocol.Version, Environment.MachineName, Environment.UserName,
             screen.Width, screen.Height, _allowRemoteInput, ""), _monitors), ct).ConfigureAwait(false);
 
         _files = new FileTransferManager(pipe, ct, offer => ChooseDestinationAsync(offer));
@@ -256,7 +257,7 @@ public sealed class HostSession : IAsyncDisposable
         RaiseStatus("Controlling: " + PartnerName);
         PartnerConnected?.Invoke(PartnerName);
 
-        await pipe.WriteAsync(PacketType.MonitorState,
+        await pipe.WriteAsync(Protocol.MonitorState,
             MonitorStateMessage.Serialize(new MonitorState(_selectedMonitor, _monitorLocked, _monitors)), ct).ConfigureAwait(false);
 
         using var sessionCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -286,21 +287,21 @@ public sealed class HostSession : IAsyncDisposable
 
             switch (packet.Value.Type)
             {
-                case PacketType.Mouse:
+                case Protocol.MouseEvent:
                     if (_allowRemoteInput)
                         ApplyMouse(packet.Value);
                     break;
-                case PacketType.Key:
+                case Protocol.KeyEvent:
                     if (_allowRemoteInput)
                         ApplyKey(packet.Value);
                     break;
-                case PacketType.MonitorSelect:
+                case Protocol.MonitorSelect:
                     SelectMonitor(MonitorSelectMessage.Deserialize(packet.Value), true);
                     break;
-                case PacketType.Ping:
-                    SendFire(PacketType.Pong, PingMessage.Serialize(PingMessage.ReadTicks(packet.Value)));
+                case Protocol.Ping:
+                    SendFire(Protocol.Pong, PingMessage.Serialize(PingMessage.ReadTicks(packet.Value)));
                     break;
-                case PacketType.Bye:
+                case Protocol.Bye:
                     return;
                 default:
                     if (_files is not null && await _files.HandleAsync(packet.Value, ct))
@@ -383,7 +384,7 @@ public sealed class HostSession : IAsyncDisposable
                     var payload = frame.IsFullFrame
                         ? FrameMessage.SerializeFull(frame.ScreenSize, seq, frame.FullJpeg!)
                         : FrameMessage.SerializeTiles(frame.ScreenSize, seq, frame.Tiles!);
-                    await pipe.WriteAsync(frame.IsFullFrame ? PacketType.FrameFull : PacketType.FrameTiles, payload, ct);
+                    await pipe.WriteAsync(frame.IsFullFrame ? Protocol.Frame : Protocol.Tiles, payload, ct);
                 }
             }
             catch
@@ -406,8 +407,8 @@ public sealed class HostSession : IAsyncDisposable
         FileOfferReceived is null ? Task.FromResult<string?>(null) : FileOfferReceived(offer);
 
     private static async Task RejectAsync(MessagePipe pipe, string reason, CancellationToken ct) =>
-        await pipe.WriteAsync(PacketType.HelloAck,
-            HelloAck.Serialize(new HelloAck(ProtocolInfo.Version, "", "", 0, 0, false, reason), null), ct).ConfigureAwait(false);
+        await pipe.WriteAsync(Protocol.HelloAck,
+            HelloAck.Serialize(new HelloAck(Protocol.Version, "", "", 0, 0, false, reason), null), ct).ConfigureAwait(false);
 
     /// <summary>Send without waiting; a failed send is observed and ignored.</summary>
     private void SendFire(byte type, byte[] payload)
@@ -446,8 +447,8 @@ public sealed class HostSession : IAsyncDisposable
 
     private static string RelayErrorMessage(byte status) => status switch
     {
-        RelayStatus.NoHost => "Relay could not find that session.",
-        RelayStatus.IdTaken => "That session id is already in use - pick a new one.",
+        RelayHandshake.StatusNotFound => "Relay could not find that session.",
+        RelayHandshake.StatusBusy => "That session id is already in use - pick a new one.",
         _ => "The relay server rejected the connection.",
     };
 

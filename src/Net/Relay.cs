@@ -173,7 +173,7 @@ namespace DistantDesktop.Net
         {
             byte[] sessionBytes = Encoding.UTF8.GetBytes(sessionId);
             if (sessionBytes.Length > 64)
-                sessionBytes = sessionBytes[..64];
+                sessionBytes = sessionBytes.AsSpan(0, 64).ToArray();
 
             byte[] message = new byte[2 + sessionBytes.Length];
             message[0] = role;

@@ -72,8 +72,8 @@ public sealed class MonitorTabs : FlowLayoutPanel
         {
             SuspendLayout();
 
-            // Old buttons are disposed before the list is refilled, while Controls.Clear only
-            // detaches the lock note, which is reused.
+            // Old buttons are disposed before the list is refilled, and Controls.Clear detaches the
+            // lock note, which is reused.
             foreach (var tab in _tabs)
                 tab.Dispose();
             _tabs.Clear();
@@ -91,6 +91,7 @@ public sealed class MonitorTabs : FlowLayoutPanel
                 _tabs.Add(MakeTab(i, caption));
             }
 
+            Controls.AddRange(_tabs.ToArray());
             Controls.Add(_lockNote);
             ResumeLayout();
         }

@@ -65,7 +65,7 @@ public sealed class RemoteView : Control
         // Changed may be raised off the UI thread. BeginInvoke queues the repaint onto the
         // control's thread, and it needs a live handle to do so.
         if (IsHandleCreated && !IsDisposed)
-            BeginInvoke(Invalidate);
+            BeginInvoke((MethodInvoker)Invalidate);
     }
 
     private Rectangle FittedRect
