@@ -27,7 +27,7 @@ public sealed class MainForm : Form
     private readonly NumericUpDown _quality = Number(20, 95);
     private readonly NumericUpDown _scale = Number(30, 100);
     private readonly Button _hostSendFile = Theme.Button("Send file...");
-    private readonly Label _hostTransfer = Theme.Label("", Theme.Small, Theme.TextMuted);
+    private readonly Label _hostNotice = Theme.Label("", Theme.Small, Theme.TextMuted);
 
     private readonly TextBox _partnerId = Theme.TextBox("Partner id");
     private readonly TextBox _partnerPin = Theme.TextBox("PIN");
@@ -67,7 +67,7 @@ public sealed class MainForm : Form
             _pin, _securityCode, _hostStatus,
             _allowInput, _followController, _hostMonitors,
             Row(Theme.Label("Quality"), _quality, Theme.Label("Scale %"), _scale),
-            _hostSendFile, _hostTransfer);
+            _hostSendFile, _hostNotice);
         var connectColumn = Column(
             Theme.Label("Connect to a partner", Theme.Heading),
             _partnerId, _partnerPin, _partnerCode, _requestControl, _connectButton, _connectStatus);
@@ -147,12 +147,12 @@ public sealed class MainForm : Form
         });
         host.PartnerDisconnected += name => this.Post(() =>
         {
-            ShowHostStatus(name + " disconnected.", Theme.TextMuted);
+            _hostNotice.Text = name + " disconnected.";
             _hostSendFile.Enabled = false;
         });
         host.ErrorMessage += ShowHostError;
-        host.Notification += message => this.Post(() => _hostTransfer.Text = message);
-        host.TransferProgress += info => this.Post(() => _hostTransfer.Text = UiHelpers.Describe(info));
+        host.Notification += message => this.Post(() => _hostNotice.Text = message);
+        host.TransferProgress += info => this.Post(() => _hostNotice.Text = UiHelpers.Describe(info));
         host.FileOfferReceived += offer => UiHelpers.ChooseFolderAsync(this, offer);
         host.MonitorChanged += state => this.Post(() => _hostMonitors.SetSelected(state.MonitorIndex, false));
         host.StartFailed += failure => this.Post(() =>
@@ -193,6 +193,7 @@ public sealed class MainForm : Form
                 _sessionId.Text = "--- --- ---";
                 _pin.Text = "PIN ------";
                 _securityCode.Text = "";
+                _hostMonitors.SetMonitors([]);
             }
         }
     }
