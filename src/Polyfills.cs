@@ -1,7 +1,8 @@
 /*
  * What net48 lacks and the Polyfill package leaves unfilled, so the sources keep the calls they
  * were written with: DPI mode, Environment.TickCount64, ObjectDisposedException.ThrowIf, the TLS
- * option bags with an SslStream that honours their certificate callback, and TextBox.PlaceholderText.
+ * option bags with an SslStream that honours their certificate callback and cancellation, and
+ * TextBox.PlaceholderText.
  */
 using System.Diagnostics;
 using System.IO;
@@ -62,6 +63,14 @@ public sealed class SslStream : System.Net.Security.SslStream
     public Task AuthenticateAsServerAsync(SslServerAuthenticationOptions options, CancellationToken ct) =>
         WithCancellation(AuthenticateAsServerAsync(options.ServerCertificate, options.ClientCertificateRequired,
             options.EnabledSslProtocols, options.CertificateRevocationCheckMode != X509RevocationMode.NoCheck), ct);
+
+    /// <summary>net48's read ignores the token once started: cancelling closes the stream, which ends it.</summary>
+    public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct)
+    {
+        var read = base.ReadAsync(buffer, offset, count, ct);
+        await WithCancellation(read, ct).ConfigureAwait(false);
+        return read.Result;
+    }
 
     /// <summary>The handshake has no token on net48: cancelling closes the stream, which ends it.</summary>
     private async Task WithCancellation(Task handshake, CancellationToken ct)

@@ -45,9 +45,14 @@ public sealed class LiveSession : IAsyncDisposable
     public readonly TaskCompletionSource<string> HostSawPartnerLeave = new(TaskCreationOptions.RunContinuationsAsynchronously);
     public readonly TaskCompletionSource<string> ViewerDisconnected = new(TaskCreationOptions.RunContinuationsAsynchronously);
     public readonly List<string> ViewerErrors = new();
+    public readonly List<string> ViewerNotices = new();
     private readonly CancellationTokenSource _cts = new();
 
-    public LiveSession(RelayFixture relay, string? pin = null, string? securityCode = null, string? sessionId = null, Func<FileOffer, Task<string?>>? hostSaves = null)
+    public readonly ConnectOptions Options;
+
+    /// <param name="startViewer">False leaves running the viewer to the caller (the viewer window).</param>
+    public LiveSession(RelayFixture relay, string? pin = null, Func<HostSession, string>? securityCode = null, string? sessionId = null,
+        Func<FileOffer, Task<string?>>? hostSaves = null, bool startViewer = true)
     {
         var settings = new AppSettings { RelayAddress = relay.Address, Fps = 10 };
         Host = new HostSession(settings);
@@ -65,8 +70,9 @@ public sealed class LiveSession : IAsyncDisposable
         Viewer.Connected += n => ViewerConnected.TrySetResult(n);
         Viewer.Disconnected += r => ViewerDisconnected.TrySetResult(r);
         Viewer.ErrorMessage += e => { lock (ViewerErrors) ViewerErrors.Add(e); };
-        var options = new ConnectOptions(relay.Address, sessionId ?? Host.SessionId, pin ?? Host.Pin, securityCode, true);
-        ViewerRun = Task.Run(() => Viewer.RunAsync(options, _cts.Token));
+        Viewer.Notification += n => { lock (ViewerNotices) ViewerNotices.Add(n); };
+        Options = new ConnectOptions(relay.Address, sessionId ?? Host.SessionId, pin ?? Host.Pin, securityCode?.Invoke(Host), true);
+        ViewerRun = startViewer ? Task.Run(() => Viewer.RunAsync(Options, _cts.Token)) : Task.CompletedTask;
     }
 
     public async Task ConnectedAsync()

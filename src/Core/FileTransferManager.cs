@@ -40,7 +40,8 @@ public sealed class FileTransferManager
         var name = Path.GetFileName(path);
         using var file = File.OpenRead(path);
         var id = Interlocked.Increment(ref _nextId);
-        using var transfer = new Outgoing(CancellationTokenSource.CreateLinkedTokenSource(ct, _sessionToken));
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct, _sessionToken);
+        var transfer = new Outgoing(cts);
         _outgoing[id] = transfer;
         var token = transfer.Cts.Token;
         try
@@ -58,8 +59,9 @@ public sealed class FileTransferManager
             int read;
             while ((read = await file.ReadAsync(buffer, 0, buffer.Length, token)) > 0)
             {
-                while (sent - Interlocked.Read(ref transfer.Acked) >= Window)
-                    await transfer.AckSignal.WaitAsync(token);
+                // The ack signal is taken before the check, so an ack arriving in between still wakes the sender.
+                while (transfer.AckArrived is var ackArrived && sent - Interlocked.Read(ref transfer.Acked) >= Window)
+                    await ackArrived.Task.WaitAsync(token);
                 await _pipe.WriteAsync(Protocol.FileChunk, FileMessages.SerializeChunk(id, sent, buffer.AsSpan(0, read)), token);
                 sent += read;
                 Progress?.Invoke(new TransferInfo(name, file.Length, sent, true));
@@ -115,7 +117,7 @@ public sealed class FileTransferManager
                 if (_outgoing.TryGetValue(id, out var acked))
                 {
                     Interlocked.Exchange(ref acked.Acked, received);
-                    acked.AckSignal.Release();
+                    Interlocked.Exchange(ref acked.AckArrived, new(TaskCreationOptions.RunContinuationsAsynchronously)).TrySetResult(true);
                 }
                 return true;
             }
@@ -240,21 +242,16 @@ public sealed class FileTransferManager
         catch { /* the session is going down */ }
     }
 
-    private sealed class Outgoing(CancellationTokenSource cts) : IDisposable
+    private sealed class Outgoing(CancellationTokenSource cts)
     {
         public readonly CancellationTokenSource Cts = cts;
         /// <summary>Null when accepted, else the receiver's reason for declining.</summary>
         public readonly TaskCompletionSource<string?> Answer = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public readonly TaskCompletionSource<bool> Confirmed = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public readonly SemaphoreSlim AckSignal = new(0);
+        /// <summary>Completed, and replaced, by each ack; the sender resumes off the read loop's thread.</summary>
+        public TaskCompletionSource<bool> AckArrived = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public long Acked;
         public string? CancelReason;
-
-        public void Dispose()
-        {
-            Cts.Dispose();
-            AckSignal.Dispose();
-        }
     }
 
     /// <summary>A file being received; it is written beside its target and moved there once complete.</summary>
