@@ -60,11 +60,10 @@ public sealed class LiveSession : IAsyncDisposable
         Host.PartnerDisconnected += n => HostSawPartnerLeave.TrySetResult(n);
         if (hostSaves is not null)
             Host.FileOfferReceived += hostSaves;
-        var hostWaiting = new TaskCompletionSource<bool>();
-        Host.StatusChanged += s => { if (s.StartsWith("Connecting")) hostWaiting.TrySetResult(true); };
         HostRun = Task.Run(() => Host.RunAsync(_cts.Token));
-        hostWaiting.Task.Wait(TimeSpan.FromSeconds(20));
-        Thread.Sleep(1500); // the host registers with the relay before the viewer asks for it
+        // The host registers its id right after its relay link is up; the viewer asks for it after that.
+        SpinWait.SpinUntil(() => Host.RelayEndPoint.Length > 0, TimeSpan.FromSeconds(20));
+        Thread.Sleep(500);
 
         Viewer = new ControllerSession(settings);
         Viewer.Connected += n => ViewerConnected.TrySetResult(n);
