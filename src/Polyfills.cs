@@ -72,14 +72,14 @@ public sealed class SslStream : System.Net.Security.SslStream
         return read.Result;
     }
 
-    /// <summary>The handshake has no token on net48: cancelling closes the stream, which ends it.</summary>
-    private async Task WithCancellation(Task handshake, CancellationToken ct)
+    /// <summary>Neither the handshake nor a started read heeds a token on net48: cancelling closes the stream, which ends it.</summary>
+    private async Task WithCancellation(Task operation, CancellationToken ct)
     {
         using (ct.Register(Dispose))
         {
             try
             {
-                await handshake.ConfigureAwait(false);
+                await operation.ConfigureAwait(false);
             }
             catch when (ct.IsCancellationRequested)
             {
