@@ -143,6 +143,7 @@ public sealed class MainForm : Form
         host.PartnerConnected += name => this.Post(() =>
         {
             ShowHostStatus("Connected: " + name, Theme.Success);
+            _hostNotice.Text = "";
             _hostSendFile.Enabled = true;
         });
         host.PartnerDisconnected += name => this.Post(() =>
@@ -159,7 +160,7 @@ public sealed class MainForm : Form
         {
             if (failure.RelayUnreachable)
             {
-                ShowHostError(failure.Message + " Check the relay address.");
+                ShowHostError(failure.Message);
                 _relayAddress.Focus();
                 _relayAddress.SelectAll();
             }
@@ -211,7 +212,7 @@ public sealed class MainForm : Form
         });
         session.RelayUnreachable += e => this.Post(() =>
         {
-            ShowConnectStatus(e + " Check the relay address.", Theme.Danger);
+            ShowConnectStatus(e, Theme.Danger);
             _relayAddress.Focus();
         });
         session.Disconnected += reason => this.Post(() =>

@@ -24,18 +24,25 @@ public sealed class FileTransferTests(RelayFixture relay) : IDisposable
             Assert.Contains($"Sent {Path.GetFileName(_source)}.", live.ViewerNotices);
     }
 
-    [Fact]
-    public async Task ADeclinedOfferTellsTheSenderAndWritesNothing()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task AnOfferTheReceiverDeclinesOrCannotSaveTellsTheSenderWhyAndWritesNothing(bool missingFolder)
     {
         WriteSource(1000);
-        await using var live = new LiveSession(relay, hostSaves: _ => Task.FromResult<string?>(null));
+        var missing = Path.Combine(_folder, "missing");
+        await using var live = new LiveSession(relay, hostSaves: _ => Task.FromResult<string?>(missingFolder ? missing : null));
         await live.ConnectedAsync();
 
         await LiveSession.Within(live.Viewer.SendFileAsync(_source, CancellationToken.None).ContinueWith(_ => true));
 
         lock (live.ViewerNotices)
-            Assert.StartsWith(Path.GetFileName(_source) + " was declined", Assert.Single(live.ViewerNotices));
-        Assert.Empty(Directory.GetFiles(_folder));
+        {
+            var notice = Assert.Single(live.ViewerNotices);
+            Assert.StartsWith(Path.GetFileName(_source) + " was declined: ", notice);
+            Assert.Contains(missingFolder ? missing : "The receiver declined the file.", notice);
+        }
+        Assert.Empty(Directory.GetFiles(_folder, "*", SearchOption.AllDirectories));
     }
 
     [Fact]

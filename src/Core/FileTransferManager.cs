@@ -184,6 +184,7 @@ public sealed class FileTransferManager
         {
             if (_incoming.TryRemove(offer.Id, out var incoming))
                 incoming.Discard();
+            await TrySendAsync(Protocol.FileReject, FileMessages.SerializeIdReason(offer.Id, ex.Message));
             if (!ct.IsCancellationRequested)
                 Error?.Invoke($"Receiving {offer.FileName} failed: {ex.Message}");
         }
