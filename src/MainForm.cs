@@ -31,7 +31,7 @@ public sealed class MainForm : Form
 
     private readonly TextBox _partnerId = Theme.TextBox("Partner id");
     private readonly TextBox _partnerPin = Theme.TextBox("PIN");
-    private readonly TextBox _partnerCode = Theme.TextBox("Security code (optional)");
+    private readonly TextBox _partnerCode = Theme.TextBox("Security code");
     private readonly CheckBox _requestControl;
     private readonly Button _connectButton = Theme.Button("Connect", primary: true);
     private readonly Label _connectStatus = Theme.Label("", Theme.Body, Theme.TextMuted);

@@ -12,7 +12,7 @@ public sealed class SessionTests(RelayFixture relay)
     [Fact]
     public async Task HostAndViewerMeetThroughTheRelayAndTheViewerGetsTheScreen()
     {
-        await using var live = new LiveSession(relay, securityCode: host => host.SecurityCode);
+        await using var live = new LiveSession(relay);
         // The host streams at the default scale of 80 %, so the first frame resizes the viewer's buffer to that.
         var scaledWidth = WinApi.VirtualScreenBounds.Width * 80 / 100;
         var frame = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -31,12 +31,13 @@ public sealed class SessionTests(RelayFixture relay)
     [InlineData("unknown id", "No session with that id is currently available.")]
     [InlineData("wrong PIN", "Wrong PIN for this session.")]
     [InlineData("other security code", "Security code mismatch: ")]
+    [InlineData("no security code", "Enter the host's security code: ")]
     public async Task AFailedJoinTellsTheViewerWhy(string fault, string expected)
     {
         await using var live = new LiveSession(relay,
             sessionId: fault == "unknown id" ? "000 000 000" : null,
             pin: fault == "wrong PIN" ? "000000" : null,
-            securityCode: fault == "other security code" ? _ => "0000-0000-0000" : null);
+            securityCode: fault == "other security code" ? _ => "0000-0000-0000" : fault == "no security code" ? _ => "" : null);
 
         Assert.Equal("Connection failed.", await LiveSession.Within(live.ViewerDisconnected.Task));
         lock (live.ViewerErrors)

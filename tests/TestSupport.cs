@@ -70,7 +70,7 @@ public sealed class LiveSession : IAsyncDisposable
         Viewer.Disconnected += r => ViewerDisconnected.TrySetResult(r);
         Viewer.ErrorMessage += e => { lock (ViewerErrors) ViewerErrors.Add(e); };
         Viewer.Notification += n => { lock (ViewerNotices) ViewerNotices.Add(n); };
-        Options = new ConnectOptions(relay.Address, sessionId ?? Host.SessionId, pin ?? Host.Pin, securityCode?.Invoke(Host), true);
+        Options = new ConnectOptions(relay.Address, sessionId ?? Host.SessionId, pin ?? Host.Pin, (securityCode ?? (host => host.SecurityCode))(Host), true);
         ViewerRun = startViewer ? Task.Run(() => Viewer.RunAsync(Options, _cts.Token)) : Task.CompletedTask;
     }
 

@@ -101,7 +101,7 @@ public sealed class ControllerSession : IAsyncDisposable
         }
         catch (AuthenticationException ex)
         {
-            var detail = string.IsNullOrWhiteSpace(options.SecurityCode) ? ex.Message : "Security code mismatch: " + ex.Message;
+            var detail = string.IsNullOrWhiteSpace(options.SecurityCode) ? "Enter the host's security code: " + ex.Message : "Security code mismatch: " + ex.Message;
             RaiseError(detail);
             Disconnected?.Invoke("Connection failed.");
         }
@@ -139,7 +139,7 @@ public sealed class ControllerSession : IAsyncDisposable
                 RemoteCertificateValidationCallback = (_, certificate, _, _) =>
                 {
                     if (certificate is null) return false;
-                    if (expected.Length == 0) return true;
+                    if (expected.Length == 0) return false;
                     peerVerified = string.Equals(
                         CertHelper.ComputeSecurityCode(certificate), expected, StringComparison.OrdinalIgnoreCase);
                     return peerVerified;
