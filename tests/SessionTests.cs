@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using DistantDesktop.Client;
 using DistantDesktop.Core;
 using DistantDesktop.Host;
+using DistantDesktop.Shared;
 
 namespace DistantDesktop.Tests;
 
@@ -65,6 +66,31 @@ public sealed class SessionTests(RelayFixture relay)
         viewer.RelayUnreachable += message => unreachable = message;
         await viewer.RunAsync(new ConnectOptions(address, "123456789", "123456", null, true), CancellationToken.None);
         Assert.Contains(address, unreachable);
+    }
+
+    [Fact]
+    public async Task ARelayWhoseCertificateTheMachineDoesNotTrustIsReportedAsUnreachable()
+    {
+        using var certificate = CertHelper.CreateSelfSigned();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            stream.ReadByte();
+            stream.WriteByte(RelayHandshake.AckOk);
+            using var tls = new System.Net.Security.SslStream(stream);
+            await tls.AuthenticateAsServerAsync(certificate.Certificate);
+        });
+
+        await using var host = new HostSession(new AppSettings { RelayAddress = "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port });
+        HostStartFailure? failure = null;
+        host.StartFailed += f => failure = f;
+        await host.RunAsync(CancellationToken.None);
+        listener.Stop();
+        Assert.True(failure?.RelayUnreachable);
+        Assert.Contains("relay handshake", failure!.Message);
     }
 
     [Fact]

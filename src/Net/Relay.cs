@@ -139,8 +139,8 @@ namespace DistantDesktop.Net
                         TargetHost = host,
                         EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
                         CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
-                        // The relay's certificate is neither validated nor pinned.
-                        RemoteCertificateValidationCallback = (_, _, _, _) => true,
+                        // The relay's certificate must pass the system's chain and host-name checks.
+                        RemoteCertificateValidationCallback = (_, _, _, errors) => errors == SslPolicyErrors.None,
                     }, ct);
                 }
 
@@ -185,14 +185,25 @@ namespace DistantDesktop.Net
 
         /// <summary>
         /// Read the relay's 1-byte verdict on the session announcement. A closed
-        /// connection reads as status 4.
+        /// connection reads as status 4. A started read on a plain link does not heed the
+        /// token, so cancelling closes the link, which ends the read.
         /// </summary>
         public static async Task<byte> ReadStatusAsync(RelayConnection connection, System.Threading.CancellationToken ct)
         {
             byte[] buffer = new byte[1];
-            return await connection.Stream.ReadAsync(buffer, ct) == 0
-                ? (byte)4
-                : buffer[0];
+            using (ct.Register(connection.Dispose))
+            {
+                try
+                {
+                    return await connection.Stream.ReadAsync(buffer, ct) == 0
+                        ? (byte)4
+                        : buffer[0];
+                }
+                catch when (ct.IsCancellationRequested)
+                {
+                    throw new OperationCanceledException(ct);
+                }
+            }
         }
 
         public static string DescribeStatus(byte status) => RelayHandshake.DescribeStatus(status);

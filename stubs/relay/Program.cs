@@ -1,19 +1,17 @@
 /*
  * Stand-in for the relay server, which can't be had here. It speaks what RelayLink, HostSession and
- * ControllerSession speak: transport byte and ack (TLS with a throwaway self-signed certificate, or
- * plain), then role, id length and id; a host waits under its id until a viewer asks for it, then
- * both get StatusGo and the relay copies bytes both ways until either side closes.
+ * ControllerSession speak: transport byte and ack (a TLS offer gets "TLS unavailable", as no client
+ * would trust a certificate of its own), then role, id length and id; a host waits under its id
+ * until a viewer asks for it, then both get StatusGo and the relay copies bytes both ways until
+ * either side closes.
  * Usage: relay [port]   (7777 by default; 0 picks a free port). Listens on 127.0.0.1 only.
  */
 using System.Net;
-using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
-using DistantDesktop.Core;
 using static DistantDesktop.Shared.RelayHandshake;
 
 var port = args.Length > 0 ? int.Parse(args[0]) : 7777;
-using var certificate = CertHelper.CreateSelfSigned();
 var waiting = new Dictionary<string, Pairing>();
 var listener = new TcpListener(IPAddress.Loopback, port);
 listener.Start();
@@ -51,21 +49,16 @@ async Task ServeAsync(TcpClient client)
 async Task<Stream?> NegotiateAsync(NetworkStream stream)
 {
     var transport = await ReadByteAsync(stream);
-    if (transport == TransportPlain)
-    {
-        await SendAsync(stream, AckOk);
-        return stream;
-    }
-    if (transport != TransportTls)
+    if (transport != TransportPlain && transport != TransportTls)
     {
         await SendAsync(stream, AckRejected);
         return null;
     }
 
-    await SendAsync(stream, AckOk);
-    var tls = new SslStream(stream, leaveInnerStreamOpen: false);
-    await tls.AuthenticateAsServerAsync(certificate.Certificate);
-    return tls;
+    // Clients only take a relay certificate that their machine trusts, which a stand-in can't have:
+    // a TLS offer is answered with "TLS unavailable" and the hop stays plain.
+    await SendAsync(stream, transport == TransportTls ? AckTlsUnavailable : AckOk);
+    return stream;
 }
 
 async Task HostAsync(string id, Stream host)
