@@ -63,7 +63,7 @@ public sealed class CertificateRequest
         var password = Guid.NewGuid().ToString("N");
         var pkcs12 = new PKCS12 { Password = password };
         pkcs12.AddCertificate(new Mono.Security.X509.X509Certificate(builder.Sign(_key)));
-        pkcs12.AddPkcs8ShroudedKeyBag(_key);
+        pkcs12.AddPkcs8ShroudedKeyBag(new ShortestFormRsa(_key));
         return new X509Certificate2(pkcs12.GetBytes(), password, X509KeyStorageFlags.Exportable);
     }
 }

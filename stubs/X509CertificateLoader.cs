@@ -19,7 +19,47 @@ public static class X509CertificateLoader
         foreach (Mono.Security.X509.X509Certificate certificate in source.Certificates)
             copy.AddCertificate(certificate);
         foreach (AsymmetricAlgorithm key in source.Keys)
-            copy.AddPkcs8ShroudedKeyBag(key);
+            copy.AddPkcs8ShroudedKeyBag(new ShortestFormRsa((RSA)key));
         return new X509Certificate2(copy.GetBytes(), copyPassword, keyStorageFlags);
+    }
+}
+
+/// <summary>
+/// Hands a key to PKCS#12 with each number in its shortest form. Mono's RSA exports D, P, Q, DP, DQ
+/// and InverseQ padded with leading zero bytes, and Mono's certificate loader drops a key written
+/// that way, so about one certificate in a hundred would load without its key.
+/// </summary>
+internal sealed class ShortestFormRsa : RSA
+{
+    private readonly RSA _key;
+
+    public ShortestFormRsa(RSA key)
+    {
+        _key = key;
+        KeySizeValue = key.KeySize;
+    }
+
+    public override RSAParameters ExportParameters(bool includePrivateParameters)
+    {
+        var parameters = _key.ExportParameters(includePrivateParameters);
+        parameters.D = Shortest(parameters.D);
+        parameters.P = Shortest(parameters.P);
+        parameters.Q = Shortest(parameters.Q);
+        parameters.DP = Shortest(parameters.DP);
+        parameters.DQ = Shortest(parameters.DQ);
+        parameters.InverseQ = Shortest(parameters.InverseQ);
+        return parameters;
+    }
+
+    public override void ImportParameters(RSAParameters parameters) => throw new NotSupportedException();
+
+    private static byte[]? Shortest(byte[]? value)
+    {
+        if (value is null)
+            return null;
+        var start = 0;
+        while (start < value.Length - 1 && value[start] == 0)
+            start++;
+        return value.AsSpan(start).ToArray();
     }
 }
