@@ -6,6 +6,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using DistantDesktop.Core;
 using DistantDesktop.Net;
+using DistantDesktop.Shared;
 
 namespace DistantDesktop.Client;
 
@@ -67,10 +68,10 @@ public sealed class ControllerSession : IAsyncDisposable
             RaiseStatus("Connecting to the relay server...");
             _relay = await RelayLink.ConnectAsync(options.RelayAddress, ct, true);
             RelayTransport = _relay.IsTls ? "TLS" : "plain";
-            await RelayLink.SendRoleAsync(_relay, 2, SessionCodes.NormalizeId(options.SessionId), ct);
+            await RelayLink.SendRoleAsync(_relay, RelayHandshake.RoleController, SessionCodes.NormalizeId(options.SessionId), ct);
 
             var status = await RelayLink.ReadStatusAsync(_relay, ct);
-            if (status != 0) throw new InvalidOperationException(RelayErrorMessage(status));
+            if (status != RelayHandshake.StatusGo) throw new InvalidOperationException(RelayErrorMessage(status));
 
             RaiseStatus("Partner found - securing the channel...");
             await RunSecureSessionAsync(_relay, options, ct);
@@ -134,7 +135,7 @@ public sealed class ControllerSession : IAsyncDisposable
             await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
             {
                 TargetHost = "distantdesktop",
-                EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13,
+                EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
                 CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
                 RemoteCertificateValidationCallback = (_, certificate, _, _) =>
                 {
@@ -156,8 +157,8 @@ public sealed class ControllerSession : IAsyncDisposable
         var pipe = new MessagePipe(ssl);
         _pipe = pipe;
 
-        await pipe.WriteAsync(1, HelloRequest.Serialize(new HelloRequest(
-            2,
+        await pipe.WriteAsync(Protocol.Hello, HelloRequest.Serialize(new HelloRequest(
+            Protocol.Version,
             Environment.MachineName,
             Environment.UserName,
             options.WantsControl,
@@ -168,7 +169,7 @@ public sealed class ControllerSession : IAsyncDisposable
         var (ack, monitors) = HelloAck.DeserializeWithMonitors(ackPacket.Value);
         _monitors = monitors;
         if (!string.IsNullOrEmpty(ack.RejectReason)) throw new InvalidDataException(ack.RejectReason);
-        if (ack.Version != 2) throw new InvalidDataException("Version mismatch - both machines must run the same build.");
+        if (ack.Version != Protocol.Version) throw new InvalidDataException("Version mismatch - both machines must run the same build.");
 
         HostName = string.IsNullOrEmpty(ack.HostName) ? "host" : ack.HostName;
         ControlAllowed = ack.ControlAllowed && options.WantsControl;
@@ -187,25 +188,23 @@ public sealed class ControllerSession : IAsyncDisposable
         {
             var packet = await pipe.ReadAsync(ct);
             if (packet is null) return;
-            var type = packet.Value.Type;
-
-            switch (type)
+            switch (packet.Value.Type)
             {
-                case 9: // full frame
+                case Protocol.Frame:
                 {
                     var (size, _, data) = FrameMessage.DeserializeFull(packet.Value);
                     Screen.EnsureSize(size.Width, size.Height);
                     Screen.ApplyFullFrame(data);
                     break;
                 }
-                case 10: // frame tiles
+                case Protocol.Tiles:
                 {
                     var (size, _, tiles) = FrameMessage.DeserializeTiles(packet.Value);
                     Screen.EnsureSize(size.Width, size.Height);
                     Screen.ApplyTiles(tiles);
                     break;
                 }
-                case 13: // permission
+                case Protocol.Permission:
                 {
                     var allowed = PermissionMessage.Deserialize(packet.Value);
                     if (allowed != ControlAllowed)
@@ -215,7 +214,7 @@ public sealed class ControllerSession : IAsyncDisposable
                     }
                     break;
                 }
-                case 15: // monitor state
+                case Protocol.MonitorState:
                 {
                     var state = MonitorStateMessage.Deserialize(packet.Value);
                     if (state.Monitors.Count > 0) _monitors = new List<MonitorBounds>(state.Monitors);
@@ -224,16 +223,16 @@ public sealed class ControllerSession : IAsyncDisposable
                     MonitorChanged?.Invoke(state);
                     break;
                 }
-                case 41: // ping reply
+                case Protocol.Pong:
                 {
                     var sentAt = PingMessage.ReadTicks(packet.Value);
                     LatencyMs = Math.Max(0, Environment.TickCount64 - sentAt);
                     break;
                 }
-                case 50: // disconnect
+                case Protocol.Bye:
                     return;
                 default:
-                    if (_files is not null && await _files.HandleAsync(packet.Value, ct)) continue;
+                    if (_files is not null) await _files.HandleAsync(packet.Value, ct);
                     break;
             }
         }
@@ -250,7 +249,7 @@ public sealed class ControllerSession : IAsyncDisposable
 
             var pipe = _pipe;
             if (pipe is null) break;
-            try { await pipe.WriteAsync(40, PingMessage.Serialize(Environment.TickCount64), ct); }
+            try { await pipe.WriteAsync(Protocol.Ping, PingMessage.Serialize(Environment.TickCount64), ct); }
             catch { break; }
         }
     }
@@ -260,25 +259,25 @@ public sealed class ControllerSession : IAsyncDisposable
     public void SendMouseMove(double nx, double ny)
     {
         if (!ControlAllowed) return;
-        SendFire(11, MouseMessage.Serialize(MouseAction.Move, nx, ny, 0, 0));
+        SendFire(Protocol.MouseEvent, MouseMessage.Serialize(MouseAction.Move, nx, ny, 0, 0));
     }
 
     public void SendMouseButton(MouseButton button, bool down)
     {
         if (!ControlAllowed) return;
-        SendFire(11, MouseMessage.Serialize(down ? MouseAction.Down : MouseAction.Up, 0, 0, (byte)button, 0));
+        SendFire(Protocol.MouseEvent, MouseMessage.Serialize(down ? MouseAction.Down : MouseAction.Up, 0, 0, (byte)button, 0));
     }
 
     public void SendWheel(int delta)
     {
         if (!ControlAllowed || delta == 0) return;
-        SendFire(11, MouseMessage.Serialize(MouseAction.Wheel, 0, 0, 0, delta));
+        SendFire(Protocol.MouseEvent, MouseMessage.Serialize(MouseAction.Wheel, 0, 0, 0, delta));
     }
 
     public void SendKey(ushort virtualKey, bool down, bool extended)
     {
         if (!ControlAllowed) return;
-        SendFire(12, KeyMessage.Serialize(virtualKey, down, extended));
+        SendFire(Protocol.KeyEvent, KeyMessage.Serialize(virtualKey, down, extended));
     }
 
     public Task SendFileAsync(string path, CancellationToken ct) =>
@@ -286,7 +285,7 @@ public sealed class ControllerSession : IAsyncDisposable
 
     public void SendDisconnect()
     {
-        SendFire(50, Protocol.Build(_ => { }));
+        SendFire(Protocol.Bye, Protocol.Build(_ => { }));
     }
 
     public void SelectMonitor(int monitorIndex)
@@ -294,7 +293,7 @@ public sealed class ControllerSession : IAsyncDisposable
         if (_monitorLocked) return;
         if (monitorIndex < MonitorSelection.AllMonitorsIndex || monitorIndex >= _monitors.Count)
             monitorIndex = MonitorSelection.AllMonitorsIndex;
-        SendFire(14, MonitorSelectMessage.Serialize(monitorIndex));
+        SendFire(Protocol.MonitorSelect, MonitorSelectMessage.Serialize(monitorIndex));
     }
 
     /// <summary>
@@ -338,9 +337,9 @@ public sealed class ControllerSession : IAsyncDisposable
 
     private static string RelayErrorMessage(byte status) => status switch
     {
-        2 => "No session with that id is currently available. Check the id and make sure the other machine is hosting.",
-        3 => "That session id is already in use.",
-        4 => "The relay server rejected the request.",
+        RelayHandshake.StatusNotFound => "No session with that id is currently available. Check the id and make sure the other machine is hosting.",
+        RelayHandshake.StatusBusy => "That session id is already in use.",
+        RelayHandshake.StatusError => "The relay server rejected the request.",
         _ => "The relay server rejected the connection.",
     };
 

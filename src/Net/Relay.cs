@@ -79,7 +79,7 @@ namespace DistantDesktop.Net
         /// Open a TCP connection to the relay and negotiate the transport.
         /// Returns a connection ready for <see cref="SendRoleAsync"/>.
         /// </summary>
-        public static async Task<RelayConnection> ConnectAsync(string address, System.Threading.CancellationToken ct, bool preferTls = true)
+        public static async Task<RelayConnection> ConnectAsync(string address, CancellationToken ct, bool preferTls = true)
         {
             (string host, int port) = ParseAddress(address);
             string endpoint = $"{host}:{port}";
@@ -91,7 +91,7 @@ namespace DistantDesktop.Net
                 // Connect under a timeout linked to the caller's token, so an unreachable
                 // relay surfaces promptly with a real message instead of after the OS gives
                 // up on its own many seconds later.
-                using (var connectCts = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct))
+                using (var connectCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
                 {
                     connectCts.CancelAfter(ConnectTimeout);
                     try
@@ -118,16 +118,16 @@ namespace DistantDesktop.Net
                 bool useTls = false;
                 if (preferTls)
                 {
-                    byte ack = await NegotiateAsync(stream, 1, ct);
-                    if (ack == 0)
+                    byte ack = await NegotiateAsync(stream, RelayHandshake.TransportTls, ct);
+                    if (ack == RelayHandshake.AckOk)
                         useTls = true;
-                    else if (ack != 2)
+                    else if (ack != RelayHandshake.AckTlsUnavailable)
                         throw new RelayUnreachableException($"The relay at {endpoint} rejected the connection.");
                 }
                 else
                 {
-                    byte ack = await NegotiateAsync(stream, 0, ct);
-                    if (ack != 0)
+                    byte ack = await NegotiateAsync(stream, RelayHandshake.TransportPlain, ct);
+                    if (ack != RelayHandshake.AckOk)
                         throw new RelayUnreachableException($"The relay at {endpoint} rejected the connection.");
                 }
 
@@ -169,7 +169,7 @@ namespace DistantDesktop.Net
         /// Announce the session's role and id to the relay. The caller then calls
         /// <see cref="ReadStatusAsync"/> for the relay's verdict.
         /// </summary>
-        public static async Task SendRoleAsync(RelayConnection connection, byte role, string sessionId, System.Threading.CancellationToken ct)
+        public static async Task SendRoleAsync(RelayConnection connection, byte role, string sessionId, CancellationToken ct)
         {
             byte[] sessionBytes = Encoding.UTF8.GetBytes(sessionId);
             if (sessionBytes.Length > 64)
@@ -185,10 +185,10 @@ namespace DistantDesktop.Net
 
         /// <summary>
         /// Read the relay's 1-byte verdict on the session announcement. A closed
-        /// connection reads as status 4. A started read on a plain link does not heed the
-        /// token, so cancelling closes the link, which ends the read.
+        /// connection reads as <see cref="RelayHandshake.StatusError"/>. A started read on a
+        /// plain link does not heed the token, so cancelling closes the link, which ends the read.
         /// </summary>
-        public static async Task<byte> ReadStatusAsync(RelayConnection connection, System.Threading.CancellationToken ct)
+        public static async Task<byte> ReadStatusAsync(RelayConnection connection, CancellationToken ct)
         {
             byte[] buffer = new byte[1];
             using (ct.Register(connection.Dispose))
@@ -196,7 +196,7 @@ namespace DistantDesktop.Net
                 try
                 {
                     return await connection.Stream.ReadAsync(buffer, ct) == 0
-                        ? (byte)4
+                        ? RelayHandshake.StatusError
                         : buffer[0];
                 }
                 catch when (ct.IsCancellationRequested)
@@ -208,7 +208,7 @@ namespace DistantDesktop.Net
 
         public static string DescribeStatus(byte status) => RelayHandshake.DescribeStatus(status);
 
-        private static async Task<byte> NegotiateAsync(Stream stream, byte transport, System.Threading.CancellationToken ct)
+        private static async Task<byte> NegotiateAsync(Stream stream, byte transport, CancellationToken ct)
         {
             await stream.WriteAsync(new[] { transport }, ct);
             await stream.FlushAsync(ct);
