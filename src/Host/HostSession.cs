@@ -26,7 +26,7 @@ public sealed class HostSession : IAsyncDisposable
     private bool _allowRemoteInput = true;
     private bool _monitorLocked;
     private List<MonitorBounds> _monitors = new();
-    private int _selectedMonitor = -1;
+    private int _selectedMonitor = MonitorSelection.AllMonitorsIndex;
     private bool _followController = true;
 
     public string SessionId { get; }
@@ -88,8 +88,8 @@ public sealed class HostSession : IAsyncDisposable
 
     private void SetMonitor(int monitorIndex, bool locked, bool force)
     {
-        if (monitorIndex < -1 || monitorIndex >= _monitors.Count)
-            monitorIndex = -1;
+        if (monitorIndex < MonitorSelection.AllMonitorsIndex || monitorIndex >= _monitors.Count)
+            monitorIndex = MonitorSelection.AllMonitorsIndex;
         bool changed = monitorIndex != _selectedMonitor || locked != _monitorLocked;
         _selectedMonitor = monitorIndex;
         _monitorLocked = locked;
@@ -243,7 +243,7 @@ public sealed class HostSession : IAsyncDisposable
             Protocol.Version, Environment.MachineName, Environment.UserName,
             screen.Width, screen.Height, _allowRemoteInput, ""), _monitors), ct).ConfigureAwait(false);
 
-        _files = new FileTransferManager(pipe, ct, offer => ChooseDestinationAsync(offer));
+        _files = new FileTransferManager(pipe, ct, ChooseDestinationAsync);
         _files.Progress += info => TransferProgress?.Invoke(info);
         _files.Notification += message => Notification?.Invoke(message);
         _files.Error += message => ErrorMessage?.Invoke(message);
@@ -304,8 +304,8 @@ public sealed class HostSession : IAsyncDisposable
                 case Protocol.Bye:
                     return;
                 default:
-                    if (_files is not null && await _files.HandleAsync(packet.Value, ct))
-                        break;
+                    if (_files is not null)
+                        await _files.HandleAsync(packet.Value, ct);
                     break;
             }
         }

@@ -25,7 +25,7 @@ public sealed class MonitorTabs : FlowLayoutPanel
     /// The value -1 selects "All", and Normalize stores any index outside the monitor list as -1
     /// too.
     /// </summary>
-    private int _selected = -1;
+    private int _selected = MonitorSelection.AllMonitorsIndex;
     private bool _locked;
     private bool _updating;
 
@@ -63,7 +63,7 @@ public sealed class MonitorTabs : FlowLayoutPanel
     /// With three monitors, 2 stays 2, while 3 or -5 become -1, the "All" entry.
     /// </summary>
     private int Normalize(int monitorIndex) =>
-        monitorIndex >= 0 && monitorIndex < _monitors.Count ? monitorIndex : -1;
+        monitorIndex >= 0 && monitorIndex < _monitors.Count ? monitorIndex : MonitorSelection.AllMonitorsIndex;
 
     private void Rebuild()
     {
@@ -79,7 +79,7 @@ public sealed class MonitorTabs : FlowLayoutPanel
             _tabs.Clear();
             Controls.Clear();
 
-            _tabs.Add(MakeTab(-1, "All"));
+            _tabs.Add(MakeTab(MonitorSelection.AllMonitorsIndex, "All"));
             for (var i = 0; i < _monitors.Count; i++)
             {
                 var monitor = _monitors[i];
