@@ -4,7 +4,7 @@ namespace DistantDesktop.Core;
 
 public sealed record FileOfferMessage(int Id, long Size, string FileName);
 
-/// <summary>Whether the session is allowed.</summary>
+/// <summary>Host → viewer: whether the viewer's mouse and keyboard input is allowed.</summary>
 public static class PermissionMessage
 {
     public static byte[] Serialize(bool allowed) => Protocol.Build(writer => writer.Write(allowed));
