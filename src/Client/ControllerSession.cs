@@ -139,8 +139,7 @@ public sealed class ControllerSession : IAsyncDisposable
                 CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
                 RemoteCertificateValidationCallback = (_, certificate, _, _) =>
                 {
-                    if (certificate is null) return false;
-                    if (expected.Length == 0) return false;
+                    if (certificate is null || expected.Length == 0) return false;
                     peerVerified = string.Equals(
                         CertHelper.ComputeSecurityCode(certificate), expected, StringComparison.OrdinalIgnoreCase);
                     return peerVerified;
